@@ -257,6 +257,9 @@ namespace LanreTro
             }
 
             m_oPort = new SerialPort(sPortName);
+            // Latin-1 reicht jedes Byte unverändert durch, so bleibt der binäre MEMS-Block heil;
+            // die Befehle bleiben ASCII.
+            m_oPort.Encoding = System.Text.Encoding.GetEncoding(28591);
             // The handler is attached before Open so that no bytes the module sends right after
             // opening are missed. It runs on a SerialPort worker thread, not on the caller's
             // thread.
@@ -286,7 +289,10 @@ namespace LanreTro
             {
                 Error = "An Port " + sPortName + " wurde kein LanreTro-Gerät gefunden." + Environment.NewLine + Environment.NewLine + Error;
                 neMessage(Error, false, false);
+                // DeinitDevice leert Error über clear(), der Grund bleibt aber für den Aufrufer stehen.
+                string sError = Error;
                 DeinitDevice();
+                Error = sError;
                 Trace.WriteLineIf(m_bLogKommunikation, m_oTimer.ElapsedMilliseconds + String.Format(": InitGeraet({0})... returns false", iComPort));
                 return false;
             }
@@ -868,8 +874,7 @@ namespace LanreTro
         /// <returns>True, wenn fehlerfrei, ansonsten False.</returns>
         public bool DIGIO_GetStatusInputs()
         {
-            // DigInData is not set by DIGIO_EvaluateData, so this call only confirms that the
-            // module answered.
+            // A successful reply updates DigInData from two hex digits in the reply.
             if (!checkModuleStatus("DIGIO_Get_StatusInputs")) return false;
 
             m_bControllerHasResponded = false;
@@ -927,8 +932,8 @@ namespace LanreTro
         /// <param name="sData">Puffer mit empfangenen Bytes.</param>
         private bool DIGIO_EvaluateData(string sData)
         {
-            // Index 1 is used as the sub-command here, not index 3 as in the DMS and MEMS
-            // evaluators, so DigIO replies are distinguished by their second character.
+            // Index 2 holds the sub-command here, not index 3 as in the DMS and MEMS evaluators,
+            // because DigIO replies carry no comma after the module character.
             Trace.WriteLineIf(m_bLogKommunikation, m_oTimer.ElapsedMilliseconds + " DIGIO_EvaluateData: '" + dataToString(sData) + "'");
             if (sData.Length < 2)
             {
@@ -943,8 +948,28 @@ namespace LanreTro
                 return false;
             }
 
-            switch (sData[1])
+            switch (sData[2])
             {
+                case LANRETRO_DIGIO_GET_DIGITAL_INPUT:
+                    if (sData.Length != 6)
+                    {
+                        Error = "DIGIO_EvaluateData(): LANRETRO_DIGIO_GET_DIGITAL_INPUT: Falsche Anzahl Daten empfangen: Länge (soll/ist): 6 / " + sData.Length + " - Daten:" + dataToString(sData);
+                        neMessage(Error);
+                    }
+                    else
+                    {
+                        try
+                        {
+                            DigInData = (byte)Convert.ToInt32(sData.Substring(3, 2), 16);
+                            m_bControllerHasResponded = true;
+                        }
+                        catch (Exception ex)
+                        {
+                            Error = "*** LANRETRO_DIGIO_GET_DIGITAL_INPUT: Exception: Daten: " + dataToString(sData) + "\n\n" + ex.Message;
+                            neMessage(Error);
+                        }
+                    }
+                    break;
                 case LANRETRO_DIGIO_SET_DIGITAL_OUTPUT:
                     if (sData.Length != 5)
                     {
@@ -1023,7 +1048,7 @@ namespace LanreTro
         private const Double AD7709_SCALING_FACTOR_TEMPERATURE = 6.810296326875687e-06;
         private const Double AD7709_SCALING_FACTOR_SUPPLY_VOLTAGE = 5.448237061500549e-07;
         private const long DMS_UNIPOLAR_POSITIVE_OVERLOAD = 16777200;
-        private const long DMS_BIPOLAR_POSITIVE_OVERLOAD = 8388608;
+        private const long DMS_BIPOLAR_POSITIVE_OVERLOAD = 16777215;
         private const long DMS_BIPOLAR_NEGATIVE_OVERLOAD = 0;
         #region *** Abtastraten ***
         public enum AD779x_Abtastraten
@@ -1702,9 +1727,21 @@ namespace LanreTro
                 return false;
             }
 
-            // Only the frequency reply is recognised, and only its length (7) is checked. No value
-            // is extracted.
-            if (sData[POSITION_DATA_SUB_MODUL_COMMAND] == LANRETRO_RPM_GET_FREQUENZ)
+            // The autosend acknowledgement and the frequency reply are recognised; only their
+            // lengths (5 and 7) are checked. No value is extracted.
+            if (sData[POSITION_DATA_SUB_MODUL_COMMAND] == LANRETRO_RPM_SET_ENABLE_AUTO_SEND_FREQUENZ)
+            {
+                if (sData.Length != 5)
+                {
+                    Error = "RPM_EvaluateData(): LANRETRO_RPM_SET_ENABLE_AUTO_SEND_FREQUENZ: Falsche Anzahl Daten empfangen: Länge (soll/ist): 5 / " + sData.Length + " - Daten:" + dataToString(sData);
+                    neMessage(Error);
+                }
+                else
+                {
+                    m_bControllerHasResponded = true;
+                }
+            }
+            else if (sData[POSITION_DATA_SUB_MODUL_COMMAND] == LANRETRO_RPM_GET_FREQUENZ)
             {
                 if (sData.Length != 7)
                 {
@@ -1790,15 +1827,15 @@ namespace LanreTro
         MEMS_Gyroscope_Messbereiche m_eMEMS_Gyroscope_Messbereich;
         MEMS_Acceleration_Messbereiche m_eMEMS_Acceleration_Messbereich;
         MEMS_Filtereinstellungen m_eMEMS_Filtereinstellung;
-        private bool m_bAutosendData;
+        public bool m_bAutosendData { get; set; }
 
-        double m_dMEMS_Gyro_X = 0;
-        double m_dMEMS_Gyro_Y = 0;
-        double m_dMEMS_Gyro_Z = 0;
-        double m_dMEMS_Acceleration_X = 0;
-        double m_dMEMS_Acceleration_Y = 0;
-        double m_dMEMS_Acceleration_Z = 0;
-        double m_dMEMS_Temperature = 0;
+        public double m_dMEMS_Gyro_X { get; set; }
+        public double m_dMEMS_Gyro_Y { get; set; }
+        public double m_dMEMS_Gyro_Z { get; set; }
+        public double m_dMEMS_Acceleration_X { get; set; }
+        public double m_dMEMS_Acceleration_Y { get; set; }
+        public double m_dMEMS_Acceleration_Z { get; set; }
+        public double m_dMEMS_Temperature { get; set; }
         byte[] m_abyMEMS_Data = null;
         UInt64 m_lMEMS_HaveToReceiveData = 0;
         UInt64 m_ulMEMS_ReceivedData = 0;
