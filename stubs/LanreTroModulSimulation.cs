@@ -95,6 +95,7 @@ namespace LanreTro.Stubs
         }
 
         private bool HatDMS { get { return ModulKennung == "LanreTro-DMS" || ModulKennung == "LanreTro-DMS-MEMs"; } }
+        private bool HatDigIO { get { return ModulKennung == "LanreTro-digI/O"; } }
         private bool HatMEMS { get { return ModulKennung == "LanreTro-MEMs" || ModulKennung == "LanreTro-DMS-MEMs"; } }
 
         #region *** Verbindung zum Port ***
@@ -173,8 +174,8 @@ namespace LanreTro.Stubs
             {
                 case 'A':
                     return "!A,HS:" + Hersteller + ",MK:" + ModulKennung + ",SV:Version " + FirmwareVersion
-                        + ",HV:1.0,SN:" + SerialNumber + ",DI:" + (ModulKennung == "LanreTro-digI/O" ? "8" : "0")
-                        + ",DO:" + (ModulKennung == "LanreTro-digI/O" ? "8" : "0") + ",AI:0"
+                        + ",HV:1.0,SN:" + SerialNumber + ",DI:" + (HatDigIO ? "8" : "0")
+                        + ",DO:" + (HatDigIO ? "8" : "0") + ",AI:0"
                         + ",BV:" + (HatDMS ? "AD7709" : "-") + ",ME:" + (HatMEMS ? "Beschleunigung+Gyroskop" : "-");
                 case 'F':
                     if (chSub != 'A' || asArg.Length != 1)
@@ -182,7 +183,7 @@ namespace LanreTro.Stubs
                     SerialNumber = asArg[0];
                     return "!F,A";
                 case 'B':
-                    if (ModulKennung == "LanreTro-digI/O")
+                    if (HatDigIO)
                         return DIGIO_Beantworten(chSub, asArg);
                     break;
                 case 'C':
