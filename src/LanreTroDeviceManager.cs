@@ -230,7 +230,7 @@ namespace LanreTro
         /// <summary>
         /// Opens COM&lt;iComPort&gt;, identifies the module and runs the init of each sub-module it
         /// reports. On any failure it returns false with the reason in Error; if identification
-        /// fails, the port is closed again through DeinitDevice.
+        /// or the init of a sub-module fails, the port is closed again through DeinitDevice.
         /// </summary>
         public bool InitDevice(int iComPort)
         {
@@ -300,22 +300,28 @@ namespace LanreTro
             {
                 // Which init runs depends on the identifier found in GetModulInformation. digI/O
                 // and RPM modules get no reset here, and eNothing cannot occur because
-                // checkModuleIdentifier has already rejected unknown identifiers.
+                // checkModuleIdentifier has already rejected unknown identifiers. A failed
+                // DIGIO_Init or DMS_Init has already closed the device.
+                bool bInitOk = true;
                 switch(Modultyp)
                 {
                     case MODUL_TYP.eLanreTro_digIO:
-                        DIGIO_Init();
+                        bInitOk = DIGIO_Init();
                         break;
                     case MODUL_TYP.eLanreTro_DMS:
-                        DMS_Init();
+                        bInitOk = DMS_Init();
                         break;
                     case MODUL_TYP.eLanreTro_MEMs:
                         MEMS_Init();
                         break;
                     case MODUL_TYP.eLanreTro_DMS_MEMs:
-                        DMS_Init();
-                        MEMS_Init();
+                        bInitOk = DMS_Init() && MEMS_Init();
                         break;
+                }
+                if (!bInitOk)
+                {
+                    Trace.WriteLineIf(m_bLogKommunikation, m_oTimer.ElapsedMilliseconds + String.Format(": InitGeraet({0})... returns false", iComPort));
+                    return false;
                 }
                 neMessage("InitGeraet(): LanreTro-DMS Gerät an COM-Port '" + sPortName + "' initialisiert ...");
                 neMessage("- Hersteller        : " + Hersteller);
@@ -516,14 +522,14 @@ namespace LanreTro
         {
             Trace.WriteLineIf(m_bLogKommunikation, m_oTimer.ElapsedMilliseconds + ": DataReceivedHandler aufgerufen: ");
             SerialPort oPort = (SerialPort)sender;
-            // ReadExisting returns only what has arrived so far. A frame may span several events,
-            // or one event may hold several frames, so all parsing state lives in fields and not
-            // in locals.
-            string sInData = oPort.ReadExisting();
-            Trace.WriteLineIf(m_bLogKommunikation, m_oTimer.ElapsedMilliseconds + "empfangene Daten: " + sInData);
-            
             try
             {
+                // ReadExisting returns only what has arrived so far. A frame may span several events,
+                // or one event may hold several frames, so all parsing state lives in fields and not
+                // in locals. On a port closed in the meantime it throws.
+                string sInData = oPort.ReadExisting();
+                Trace.WriteLineIf(m_bLogKommunikation, m_oTimer.ElapsedMilliseconds + "empfangene Daten: " + sInData);
+
                 // Characters that arrive after DeinitDevice has dropped or closed the port are
                 // discarded without being parsed.
                 if (m_oPort != null && m_oPort.IsOpen)
@@ -796,7 +802,10 @@ namespace LanreTro
             {
                 Error = "InitGeraet(" + m_oPort.PortName + "): Fehler beim Auslesen der aktuellen Input und Output-Stati.";
                 neMessage(Error);
+                // DeinitDevice leert Error über clear(), der Grund bleibt aber für den Aufrufer stehen.
+                string sError = Error;
                 DeinitDevice();
+                Error = sError;
                 return false;
             }
             return true;
@@ -842,15 +851,19 @@ namespace LanreTro
             {
                 Trace.WriteLine("SetDigOut(" + byValue + "): ist nicht mehr busy.");
             }
-            // The flag is set before the send and cleared on both the timeout path and the success
-            // path.
+            // The flag is set before the send and cleared on every path after it: a failed write,
+            // the timeout and success.
             m_bSetDigOutBusy = true;
             m_bControllerHasResponded = false;
 
             // The byte goes out as two upper-case hex digits; 0xA5 gives "#BB,A5".
             String sCommand = String.Format("{0}{1}{2},{3:X2}", LANRETRO_START_CHAR_PC, LANRETRO_COMMAND_FOR_DIGIO, LANRETRO_DIGIO_SET_DIGITAL_OUTPUT, byValue);
             Trace.WriteLineIf(m_bLogKommunikation, m_oTimer.ElapsedMilliseconds + ": Senden von '" + sCommand + "' ...");
-            if (!writePort(sCommand)) return false;
+            if (!writePort(sCommand))
+            {
+                m_bSetDigOutBusy = false;
+                return false;
+            }
 
             // Unlike waitForAnswer, the wait is 100 polls of Sleep(1), so at least 100 ms.
             for (int i1 = 0; i1 < 100 && m_bControllerHasResponded == false; i1++)
@@ -1100,7 +1113,9 @@ namespace LanreTro
             {
                 Error = "DMS_Reset_Device(): An Port kann nicht initialisiert werden ...";
                 neMessage(Error);
+                string sError = Error;
                 DeinitDevice();
+                Error = sError;
                 return false;
             }
             return true;
@@ -1203,7 +1218,8 @@ namespace LanreTro
                             m_byDMS_RC_from_PIC = Convert.ToByte(sData.Substring(12, 2), 16);
                             // The first frame after DMS_GetDMSValue or a reset adopts the device's
                             // counter. After that, each frame must carry the expected value, which
-                            // is increased once per accepted frame and wraps from 255 to 0.
+                            // is increased once per accepted frame and wraps from 255 to 0. A frame
+                            // with another counter is rejected, and counting goes on from its counter.
                             if (m_bDMS_Have_to_Init_RC)
                             {
                                 m_byDMS_RC_from_App = m_byDMS_RC_from_PIC;
@@ -1213,6 +1229,7 @@ namespace LanreTro
                             {
                                 Error = "***Befehl: LANRETRO_DMS_GET_DATA: Falscher Rollercounter: (soll/ist):  " + m_byDMS_RC_from_App + " / " + m_byDMS_RC_from_PIC;
                                 neMessage(Error);
+                                m_byDMS_RC_from_App = (byte)(m_byDMS_RC_from_PIC + 1);
                                 break;
                             }
                             m_byDMS_RC_from_App++;

@@ -63,6 +63,10 @@ namespace LanreTro.Stubs
         /// </summary>
         public short[] MEMS_Sensordaten { get; set; }
         public byte RPM_Frequenz { get; set; }
+        /// <summary>
+        /// Das Modul ist abgezogen: Schreiben auf seinen Port scheitert, bis es wieder gesetzt wird.
+        /// </summary>
+        public bool Entfernt { get; set; }
         #endregion
 
         #region ****Variablendeklaration****

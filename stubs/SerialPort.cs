@@ -63,11 +63,16 @@ namespace System.IO.Ports
             LanreTroModulSimulation oModul = m_oModul;
             if (oModul == null)
                 throw new InvalidOperationException("Der Port ist geschlossen.");
+            // Ein abgezogenes Gerät: der Port bleibt offen, das Schreiben scheitert.
+            if (oModul.Entfernt)
+                throw new IOException("Das Gerät an '" + PortName + "' wurde entfernt.");
             oModul.Empfangen(sText);
         }
 
         public string ReadExisting()
         {
+            if (!IsOpen)
+                throw new InvalidOperationException("Der Port ist geschlossen.");
             byte[] abyDaten;
             lock (m_lstEingangspuffer)
             {

@@ -134,6 +134,11 @@ public class DmsTests
             Assert.Contains(asFaelle[i1, 1], oGeraet.Error);
             Assert.Equal(cd_BIPOLAR_0xC00000_mV, oGeraet.m_dDMS_Value_mV, 9);
         }
+
+        // Nach dem Rahmen mit Zähler 07 (ein verlorener Rahmen) zählt die Bibliothek von dort weiter.
+        oModul.SendeRohdaten("!C,C,A00000,08,A8\n\r");
+        Hilfe.Warten(() => oGeraet.m_dDMS_Value_mV == 4.8828125);
+
         // Der zehnte Rahmen falscher Länge meldet das Überschreiten der Fehlergrenze.
         for (int i1 = 0; i1 < 9; i1++)
             oModul.SendeRohdaten("!C,C,A00000,02\n\r");

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using LanreTro;
 using LanreTro.Stubs;
@@ -33,6 +34,54 @@ public class GeraetTests
         Assert.False(oGeraet.DMS_GetDMSValue());
         Assert.True(oGeraet.InitGeraet("COM4"), oGeraet.Error);
         oGeraet.DeinitDevice();
+
+        // Schließt DeinitDevice den Port, während ein Empfangsereignis läuft, endet dieses ohne Ausnahme.
+        oGeraet = new LanreTroDeviceManager("", true);
+        Assert.True(oGeraet.InitGeraet("COM1"), oGeraet.Error);
+        EmpfangBeobachter oBeobachter = new EmpfangBeobachter(() => oGeraet.DeinitDevice());
+        Trace.Listeners.Add(oBeobachter);
+        try
+        {
+            LanreTroModulSimulation.Holen("COM1").SendeRohdaten("!BA00\n\r");
+            Hilfe.Warten(() => oBeobachter.Beendet);
+        }
+        finally
+        {
+            Trace.Listeners.Remove(oBeobachter);
+        }
+        Assert.False(oGeraet.Initialized);
+    }
+
+    /// <summary>
+    /// Ruft beim ersten Empfangsereignis aAktion auf und merkt sich, wann der Empfang beendet ist.
+    /// </summary>
+    private class EmpfangBeobachter : TraceListener
+    {
+        private Action m_aAktion;
+        public bool Beendet { get; private set; }
+
+        public EmpfangBeobachter(Action aAktion)
+        {
+            m_aAktion = aAktion;
+        }
+
+        public override void Write(string sMessage)
+        {
+        }
+
+        public override void WriteLine(string sMessage)
+        {
+            Action aAktion = m_aAktion;
+            if (aAktion != null && sMessage.Contains("DataReceivedHandler aufgerufen"))
+            {
+                m_aAktion = null;
+                aAktion();
+            }
+            else if (aAktion == null && sMessage.StartsWith("DataReceivedHandler:") && sMessage.EndsWith("beendet"))
+            {
+                Beendet = true;
+            }
+        }
     }
 
     [Fact]
@@ -74,6 +123,8 @@ public class GeraetTests
             Tuple.Create(new LanreTroModulSimulation("LanreTro-DMS") { Hersteller = "Fremdfirma" }, "Falsche Herstellerkennung"),
             Tuple.Create(new LanreTroModulSimulation("LanreTro-XYZ"), "Ungültige Modulkennung"),
             Tuple.Create(new LanreTroModulSimulation("LanreTro-DMS") { FirmwareVersion = "0.99" }, "zu niedrig"),
+            // Meldet sich als digI/O (das letzte MK-Feld zählt), beantwortet aber keine digI/O-Befehle.
+            Tuple.Create(new LanreTroModulSimulation("Fremd,MK:LanreTro-digI/O"), "Fehler beim Auslesen"),
         };
         foreach (var oFall in aFaelle)
         {

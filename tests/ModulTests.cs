@@ -14,6 +14,13 @@ public class ModulTests
         Assert.Equal(0xA5, oGeraet.DigOutData);
         Assert.True(oGeraet.DIGIO_GetStatusInputs());
         Assert.Equal(0x81, oGeraet.DigInData);
+
+        // Ein einmal gescheitertes Schreiben blockiert die folgenden Aufrufe nicht.
+        LanreTroModulSimulation.Holen("COM1").Entfernt = true;
+        Assert.False(oGeraet.DIGIO_SetDigOut(0x01));
+        LanreTroModulSimulation.Holen("COM1").Entfernt = false;
+        Assert.True(oGeraet.DIGIO_SetDigOut(0x5A), oGeraet.Error);
+        Assert.Equal(0x5A, LanreTroModulSimulation.Holen("COM1").DigOutData);
         oGeraet.DeinitDevice();
     }
 
