@@ -289,10 +289,7 @@ namespace LanreTro
             {
                 Error = "An Port " + sPortName + " wurde kein LanreTro-Gerät gefunden." + Environment.NewLine + Environment.NewLine + Error;
                 neMessage(Error, false, false);
-                // DeinitDevice leert Error über clear(), der Grund bleibt aber für den Aufrufer stehen.
-                string sError = Error;
-                DeinitDevice();
-                Error = sError;
+                deinitDeviceKeepError();
                 Trace.WriteLineIf(m_bLogKommunikation, m_oTimer.ElapsedMilliseconds + String.Format(": InitGeraet({0})... returns false", iComPort));
                 return false;
             }
@@ -392,6 +389,17 @@ namespace LanreTro
             // Always returns true; reset or close problems are reported only through Error and the
             // log.
             return true;
+        }
+
+        /// <summary>
+        /// DeinitDevice leert Error über clear(); nach einer gescheiterten Initialisierung bleibt der
+        /// Grund aber für den Aufrufer stehen.
+        /// </summary>
+        private void deinitDeviceKeepError()
+        {
+            string sError = Error;
+            DeinitDevice();
+            Error = sError;
         }
 
         public bool DeviceHasDMS
@@ -802,10 +810,7 @@ namespace LanreTro
             {
                 Error = "InitGeraet(" + m_oPort.PortName + "): Fehler beim Auslesen der aktuellen Input und Output-Stati.";
                 neMessage(Error);
-                // DeinitDevice leert Error über clear(), der Grund bleibt aber für den Aufrufer stehen.
-                string sError = Error;
-                DeinitDevice();
-                Error = sError;
+                deinitDeviceKeepError();
                 return false;
             }
             return true;
@@ -1113,9 +1118,7 @@ namespace LanreTro
             {
                 Error = "DMS_Reset_Device(): An Port kann nicht initialisiert werden ...";
                 neMessage(Error);
-                string sError = Error;
-                DeinitDevice();
-                Error = sError;
+                deinitDeviceKeepError();
                 return false;
             }
             return true;
