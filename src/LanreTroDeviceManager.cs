@@ -224,8 +224,7 @@ namespace LanreTro
             // Everything after the first three characters is parsed as the port number, so "COM7"
             // gives 7; a name without that three-character prefix gives a wrong number or a
             // FormatException.
-            int i1 = Convert.ToInt32(sComPort.Substring(3));
-            return InitDevice(i1);
+            return InitDevice(Convert.ToInt32(sComPort.Substring(3)));
         }
         /// <summary>
         /// Opens COM&lt;iComPort&gt;, identifies the module and runs the init of each sub-module it
@@ -559,9 +558,7 @@ namespace LanreTro
                                 }
                                 else
                                 {
-                                    string s2 = "";
-                                    s2 += ch;
-                                    Trace.WriteLine("DataReceivedHandler:Unerwartetes Zeichen '" + dataToString(s2) + "'empfangen.");
+                                    Trace.WriteLine("DataReceivedHandler:Unerwartetes Zeichen '" + dataToString(ch.ToString()) + "'empfangen.");
                                 }
                                 break;
                             case COMStatus.eWaitFor_CommandInfo:
@@ -1062,7 +1059,7 @@ namespace LanreTro
         private const Double AD7709_SCALING_FACTOR_UNIPOLAR = 19.53125;
         private const Double AD7709_SCALING_FACTOR_BIPOLAR = 19.53125;
         private const Double AD7709_INTERNAL_REFERENCE = 1170;
-        private const Double AD7709_RESOLUTION_TEMPERATURE = (Double)0.08;
+        private const Double AD7709_RESOLUTION_TEMPERATURE = 0.08;
         private const Double AD7709_SCALING_FACTOR_TEMPERATURE = 6.810296326875687e-06;
         private const Double AD7709_SCALING_FACTOR_SUPPLY_VOLTAGE = 5.448237061500549e-07;
         private const long DMS_UNIPOLAR_POSITIVE_OVERLOAD = 16777200;
@@ -1594,8 +1591,7 @@ namespace LanreTro
             }
 
             m_bControllerHasResponded = false;
-            String sCommand = "";
-            sCommand = String.Format("{0}{1}{2},{3:X2}", LANRETRO_START_CHAR_PC, LANRETRO_COMMAND_FOR_DMS, LANRETRO_DMS_ENABLE_DEMO_MODE, (byte)eDemoMode);
+            String sCommand = String.Format("{0}{1}{2},{3:X2}", LANRETRO_START_CHAR_PC, LANRETRO_COMMAND_FOR_DMS, LANRETRO_DMS_ENABLE_DEMO_MODE, (byte)eDemoMode);
             if (!writePort(sCommand)) return false;
 
             if (!waitForAnswer(500)) return false;
@@ -1689,8 +1685,7 @@ namespace LanreTro
         /// </summary>
         private double DMS_CalculateTemperature(ulong ulADCValue)
         {
-            double dValue = ulADCValue;
-            return dValue * AD7709_SCALING_FACTOR_TEMPERATURE;
+            return ulADCValue * AD7709_SCALING_FACTOR_TEMPERATURE;
         }
 
         /// <summary>
@@ -1698,8 +1693,7 @@ namespace LanreTro
         /// </summary>
         private double DMS_CalculateSupplyVolatage(ulong ulADCValue)
         {
-            double dValue = ulADCValue;
-            return dValue * AD7709_SCALING_FACTOR_SUPPLY_VOLTAGE;
+            return ulADCValue * AD7709_SCALING_FACTOR_SUPPLY_VOLTAGE;
         }
 
         public bool DMS_ResetDevice()
@@ -2107,7 +2101,7 @@ namespace LanreTro
                             m_eMEMS_Gyroscope_Messbereich = (MEMS_Gyroscope_Messbereiche)Convert.ToByte(sData.Substring(5, 2), 16);
                             m_eMEMS_Acceleration_Messbereich = (MEMS_Acceleration_Messbereiche)Convert.ToByte(sData.Substring(8, 2), 16);
                             m_eMEMS_Filtereinstellung = (MEMS_Filtereinstellungen)Convert.ToByte(sData.Substring(11, 2), 16);
-                            m_bAutosendData = (Convert.ToByte(sData.Substring(14, 2), 16) != 0) ? true : false;
+                            m_bAutosendData = Convert.ToByte(sData.Substring(14, 2), 16) != 0;
                             m_bControllerHasResponded = true;
                         }
                         catch (Exception ex)
@@ -2210,15 +2204,13 @@ namespace LanreTro
         {
             // Always scaled with the 2000 range factor, regardless of the configured gyro range.
             // Example: raw 164 gives 10.
-            double dResult = (double)(ilADCValue / (double)MEMS_GYROSKOP_FULLSCALE_2000);
-            return dResult;
+            return ilADCValue / MEMS_GYROSKOP_FULLSCALE_2000;
         }
         private double MEMs_Calulate_Acceleration_Value(Int16 ilADCValue)
         {
             // Always scaled with the 2 g factor and converted to m/s². Example: raw 16384 gives
             // 9.81, raw −8192 gives −4.905.
-            double dResult = (double)(ilADCValue / (double)MEMS_ACCELERATION_FULLSCALE_2G * 9.81);
-            return dResult;
+            return ilADCValue / (double)MEMS_ACCELERATION_FULLSCALE_2G * 9.81;
         }
         private double MEMs_CalculateTemperatureValue(Int16 iADCValue)
         {
@@ -2226,7 +2218,7 @@ namespace LanreTro
             // Raw 0 is returned as exactly 0 instead of 36.53, so a cleared buffer is not mistaken
             // for a temperature. Example: raw 340 gives 37.53.
             if(iADCValue!=0)
-                dResult = (double)((double)(iADCValue/340.0)+36.53);
+                dResult = iADCValue / 340.0 + 36.53;
             return dResult;
         }
 
