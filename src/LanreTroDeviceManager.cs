@@ -705,13 +705,13 @@ namespace LanreTro
                 return false;
             }
 
-            switch (sData[1])
+            switch (sData[POSITION_DATA_MODUL_COMMAND])
             {
                 case LANRETRO_COMMAND_FOR_COMMON:
                     // Index 3 holds the sub-command, after the module character and one more
                     // character at index 2. A reply shorter than four characters throws here, and
                     // that is caught in DataReceivedHandler.
-                    if (sData[3] == LANRETRO_SET_SERIENNUMMER)
+                    if (sData[POSITION_DATA_SUB_MODUL_COMMAND] == LANRETRO_SET_SERIENNUMMER)
                     {
                         if (sData.Length != 5)
                         {
@@ -975,7 +975,7 @@ namespace LanreTro
                     {
                         try
                         {
-                            DigInData = (byte)Convert.ToInt32(sData.Substring(3, 2), 16);
+                            DigInData = (byte)Convert.ToInt32(sData.Substring(3, NUMBER_CHARS_ASCII_BYTE), 16);
                             m_bControllerHasResponded = true;
                         }
                         catch (Exception ex)
@@ -1008,7 +1008,7 @@ namespace LanreTro
                         {
                             // Characters 3 and 4 hold the output byte in hex; "...A5" gives
                             // DigOutData 165.
-                            DigOutData = (byte)Convert.ToInt32(sData.Substring(3, 2), 16);
+                            DigOutData = (byte)Convert.ToInt32(sData.Substring(3, NUMBER_CHARS_ASCII_BYTE), 16);
                             m_bControllerHasResponded = true;
                         }
                         catch (Exception ex)
@@ -1180,7 +1180,7 @@ namespace LanreTro
                     {
                         try
                         {
-                            DigOutData = (byte)Convert.ToInt32(sData.Substring(3, 2), 16);
+                            DigOutData = (byte)Convert.ToInt32(sData.Substring(3, NUMBER_CHARS_ASCII_BYTE), 16);
                             m_bControllerHasResponded = true;
                         }
                         catch (Exception ex)
@@ -1214,8 +1214,8 @@ namespace LanreTro
                         {
                             // Six hex digits give at most 0xFFFFFF, which fits into Int32, so the
                             // conversion cannot overflow.
-                            ulong ulADCValue = (ulong)Convert.ToInt32(sData.Substring(5, 6), 16);
-                            m_byDMS_RC_from_PIC = Convert.ToByte(sData.Substring(12, 2), 16);
+                            ulong ulADCValue = (ulong)Convert.ToInt32(sData.Substring(5, NUMBER_CHARS_DMS_DATA), 16);
+                            m_byDMS_RC_from_PIC = Convert.ToByte(sData.Substring(12, NUMBER_CHARS_ASCII_BYTE), 16);
                             // The first frame after DMS_GetDMSValue or a reset adopts the device's
                             // counter. After that, each frame must carry the expected value, which
                             // is increased once per accepted frame and wraps from 255 to 0. A frame
@@ -1233,7 +1233,7 @@ namespace LanreTro
                                 break;
                             }
                             m_byDMS_RC_from_App++;
-                            byte byChecksumReceived = Convert.ToByte(sData.Substring(15, 2), 16);
+                            byte byChecksumReceived = Convert.ToByte(sData.Substring(15, NUMBER_CHARS_ASCII_BYTE), 16);
                             // The checksum is the byte sum, mod 256, of the counter and the three
                             // ADC bytes. Example: counter 0x10 and ADC 0x123456 give
                             // 0x10+0x56+0x34+0x12 = 0xAC.
@@ -1269,7 +1269,7 @@ namespace LanreTro
                     {
                         try
                         {
-                            string sAbtastrate = sData.Substring(5, 2);
+                            string sAbtastrate = sData.Substring(5, NUMBER_CHARS_ASCII_BYTE);
                             // Two hex digits are cast into the enum without a range check, so an
                             // unlisted value is kept as is and shown as "nicht definiert".
                             DMS_Abtastrate = (AD779x_Abtastraten)Convert.ToByte(sAbtastrate, 16);
@@ -1328,7 +1328,7 @@ namespace LanreTro
                             // Temperature and supply voltage use the same 18-character layout as
                             // measurement frames but only the ADC field; counter and checksum are
                             // not checked.
-                            ulong ulADCValue = (ulong)Convert.ToInt32(sData.Substring(5, 6), 16);
+                            ulong ulADCValue = (ulong)Convert.ToInt32(sData.Substring(5, NUMBER_CHARS_TEMPERATURE), 16);
                             m_dDMS_Temperatur = DMS_CalculateTemperature(ulADCValue);
                             m_bControllerHasResponded = true;
                         }
@@ -1349,7 +1349,7 @@ namespace LanreTro
                     {
                         try
                         {
-                            ulong ulADCValue = (ulong)Convert.ToInt32(sData.Substring(5, 6), 16);
+                            ulong ulADCValue = (ulong)Convert.ToInt32(sData.Substring(5, NUMBER_CHARS_POWER_SUPPLY), 16);
                             m_dDMS_SupplyVoltage = DMS_CalculateSupplyVolatage(ulADCValue);
                             m_bControllerHasResponded = true;
                         }
@@ -2098,10 +2098,10 @@ namespace LanreTro
                             // Four two-digit hex fields at 5, 8, 11 and 14: gyro range,
                             // acceleration range, filter and autosend flag. A nonzero autosend
                             // byte counts as enabled.
-                            m_eMEMS_Gyroscope_Messbereich = (MEMS_Gyroscope_Messbereiche)Convert.ToByte(sData.Substring(5, 2), 16);
-                            m_eMEMS_Acceleration_Messbereich = (MEMS_Acceleration_Messbereiche)Convert.ToByte(sData.Substring(8, 2), 16);
-                            m_eMEMS_Filtereinstellung = (MEMS_Filtereinstellungen)Convert.ToByte(sData.Substring(11, 2), 16);
-                            m_bAutosendData = Convert.ToByte(sData.Substring(14, 2), 16) != 0;
+                            m_eMEMS_Gyroscope_Messbereich = (MEMS_Gyroscope_Messbereiche)Convert.ToByte(sData.Substring(5, NUMBER_CHARS_ASCII_BYTE), 16);
+                            m_eMEMS_Acceleration_Messbereich = (MEMS_Acceleration_Messbereiche)Convert.ToByte(sData.Substring(8, NUMBER_CHARS_ASCII_BYTE), 16);
+                            m_eMEMS_Filtereinstellung = (MEMS_Filtereinstellungen)Convert.ToByte(sData.Substring(11, NUMBER_CHARS_ASCII_BYTE), 16);
+                            m_bAutosendData = Convert.ToByte(sData.Substring(14, NUMBER_CHARS_ASCII_BYTE), 16) != 0;
                             m_bControllerHasResponded = true;
                         }
                         catch (Exception ex)
@@ -2407,7 +2407,7 @@ namespace LanreTro
         private void neMessage(string sMessage, bool bShowMessage = false, bool bLog = true)
         {
             String sTime = m_oTimer.ElapsedMilliseconds.ToString("0000000000");
-            String s1 = sTime + " : LanreTro Gerätemanager : " + sMessage;
+            String s1 = sTime + " : " + cs_HEADLINE + " : " + sMessage;
 
             if ((m_sLogFilename != "") & (bLog == true) & (m_oLock_Lockfile != null))
             {
