@@ -640,7 +640,7 @@ namespace LanreTro
                                    case LANRETRO_MEMS_GET_SENSOR_DATA:
                                        m_sReceiveData += ch;
                                        m_ulMEMS_ReceivedData = 0;
-                                       m_lMEMS_HaveToReceiveData = cul_MEMS_SIZE_OF_DATA;
+                                       m_ulMEMS_HaveToReceiveData = cul_MEMS_SIZE_OF_DATA;
                                        m_eCOMStatus = COMStatus.eWaitFor_MEMs_Sensor_Data;
                                        break;
                                    // Non-binary MEMS replies end at '\r' like the other modules,
@@ -660,13 +660,13 @@ namespace LanreTro
                                 // reallocated with that size in MEMS_Clear.
                                 m_abyMEMS_Data[m_ulMEMS_ReceivedData] = (byte)ch;
                                 m_ulMEMS_ReceivedData++;                                     
-                                if (m_ulMEMS_ReceivedData >= m_lMEMS_HaveToReceiveData)
+                                if (m_ulMEMS_ReceivedData >= m_ulMEMS_HaveToReceiveData)
                                 {
                                     // The header text ("!D" plus sub-command "C") is passed, not
                                     // the binary block; MEMS_EvaluateData reads the binary values
                                     // from m_abyMEMS_Data.
                                     MEMS_EvaluateData(m_sReceiveData);
-                                    Trace.WriteLine(m_oTimer.ElapsedMilliseconds + " Received: " + m_ulMEMS_ReceivedData + "(" + m_lMEMS_HaveToReceiveData + ")");
+                                    Trace.WriteLine(m_oTimer.ElapsedMilliseconds + " Received: " + m_ulMEMS_ReceivedData + "(" + m_ulMEMS_HaveToReceiveData + ")");
                                     m_eCOMStatus = COMStatus.eWaitFor_StartChar;
                                 }
                                  break;
@@ -1851,7 +1851,7 @@ namespace LanreTro
         public double m_dMEMS_Acceleration_Z { get; set; }
         public double m_dMEMS_Temperature { get; set; }
         byte[] m_abyMEMS_Data = null;
-        UInt64 m_lMEMS_HaveToReceiveData = 0;
+        UInt64 m_ulMEMS_HaveToReceiveData = 0;
         UInt64 m_ulMEMS_ReceivedData = 0;
 
         /// <summary>
@@ -1881,7 +1881,7 @@ namespace LanreTro
             m_dMEMS_Acceleration_X = 0;
             m_dMEMS_Acceleration_Y = 0;
             m_dMEMS_Acceleration_Z = 0;
-            m_lMEMS_HaveToReceiveData = 0;
+            m_ulMEMS_HaveToReceiveData = 0;
             m_ulMEMS_ReceivedData = 0;
         }
         #endregion
@@ -2123,39 +2123,39 @@ namespace LanreTro
                     {
                         try
                         {
-                            short sMemsTemp ;
+                            short iRawValue;
                             
                             // Seven 16-bit values start at byte 14 in the order acceleration X, Y,
                             // Z, temperature, gyro X, Y, Z; the last one ends at byte 27.
                             // BitConverter reads them in the PC's byte order, which is
                             // little-endian on Windows x86/x64.
-                            int iCount1 = 14;
-                            sMemsTemp = BitConverter.ToInt16(m_abyMEMS_Data, iCount1);
-                            m_dMEMS_Acceleration_X = MEMs_Calulate_Acceleration_Value(sMemsTemp);
-                            iCount1+=2;
+                            int iOffset = 14;
+                            iRawValue = BitConverter.ToInt16(m_abyMEMS_Data, iOffset);
+                            m_dMEMS_Acceleration_X = MEMs_Calulate_Acceleration_Value(iRawValue);
+                            iOffset+=2;
 
-                            sMemsTemp = BitConverter.ToInt16(m_abyMEMS_Data, iCount1);
-                            m_dMEMS_Acceleration_Y = MEMs_Calulate_Acceleration_Value(sMemsTemp);
-                            iCount1+=2;
+                            iRawValue = BitConverter.ToInt16(m_abyMEMS_Data, iOffset);
+                            m_dMEMS_Acceleration_Y = MEMs_Calulate_Acceleration_Value(iRawValue);
+                            iOffset+=2;
 
-                            sMemsTemp = BitConverter.ToInt16(m_abyMEMS_Data, iCount1);
-                            m_dMEMS_Acceleration_Z = MEMs_Calulate_Acceleration_Value(sMemsTemp);
-                            iCount1+=2;
+                            iRawValue = BitConverter.ToInt16(m_abyMEMS_Data, iOffset);
+                            m_dMEMS_Acceleration_Z = MEMs_Calulate_Acceleration_Value(iRawValue);
+                            iOffset+=2;
 
-                            sMemsTemp = BitConverter.ToInt16(m_abyMEMS_Data, iCount1);
-                            m_dMEMS_Temperature = MEMs_CalculateTemperatureValue(sMemsTemp);
-                            iCount1+=2;
+                            iRawValue = BitConverter.ToInt16(m_abyMEMS_Data, iOffset);
+                            m_dMEMS_Temperature = MEMs_CalculateTemperatureValue(iRawValue);
+                            iOffset+=2;
 
-                            sMemsTemp = BitConverter.ToInt16(m_abyMEMS_Data, iCount1);
-                            m_dMEMS_Gyro_X = MEMs_Calulate_Gyroskop_Value(sMemsTemp);
-                            iCount1 += 2;
+                            iRawValue = BitConverter.ToInt16(m_abyMEMS_Data, iOffset);
+                            m_dMEMS_Gyro_X = MEMs_Calulate_Gyroskop_Value(iRawValue);
+                            iOffset += 2;
 
-                            sMemsTemp = BitConverter.ToInt16(m_abyMEMS_Data, iCount1);
-                            m_dMEMS_Gyro_Y = MEMs_Calulate_Gyroskop_Value(sMemsTemp);
-                            iCount1 += 2;
+                            iRawValue = BitConverter.ToInt16(m_abyMEMS_Data, iOffset);
+                            m_dMEMS_Gyro_Y = MEMs_Calulate_Gyroskop_Value(iRawValue);
+                            iOffset += 2;
 
-                            sMemsTemp = BitConverter.ToInt16(m_abyMEMS_Data, iCount1);
-                            m_dMEMS_Gyro_Z = MEMs_Calulate_Gyroskop_Value(sMemsTemp);
+                            iRawValue = BitConverter.ToInt16(m_abyMEMS_Data, iOffset);
+                            m_dMEMS_Gyro_Z = MEMs_Calulate_Gyroskop_Value(iRawValue);
 
                             // The buffer is zeroed after use, so a later evaluation without new
                             // data yields zeros and temperature 0.
@@ -2245,15 +2245,15 @@ namespace LanreTro
         {
             // Printable ASCII (32–127) is kept, and every other character is shown as two hex
             // digits in angle brackets, so a CR appears as "<0D>".
-            string s2 = string.Empty;
+            string sText = string.Empty;
             for (int i1 = 0; i1 < sData.Length; i1++)
             {
                 if (sData[i1] >= 32 && sData[i1] < 128)
-                    s2 += sData[i1];
+                    sText += sData[i1];
                 else
-                    s2 += string.Format("<{0:X2}>", (int)sData[i1]);
+                    sText += string.Format("<{0:X2}>", (int)sData[i1]);
             }
-            return s2;
+            return sText;
         }
 
         /// <summary>
@@ -2263,17 +2263,17 @@ namespace LanreTro
         /// </summary>
         private bool waitForAnswer(int iMillisekuden)
         {
-            int iCount1 = 0;
-            for (iCount1 = 0; iCount1 < iMillisekuden && m_bControllerHasResponded == false; iCount1++)
+            int iCount = 0;
+            for (iCount = 0; iCount < iMillisekuden && m_bControllerHasResponded == false; iCount++)
             {
                 Thread.Sleep(1);
             }
             if (m_bControllerHasResponded == false)
             {
-                Trace.WriteLineIf(m_bLogKommunikation, m_oTimer.ElapsedMilliseconds + ": >> NO Answer : " + m_bControllerHasResponded + " Response time (ms): " + iCount1);
+                Trace.WriteLineIf(m_bLogKommunikation, m_oTimer.ElapsedMilliseconds + ": >> NO Answer : " + m_bControllerHasResponded + " Response time (ms): " + iCount);
                 return false;
             }
-            Trace.WriteLineIf(m_bLogKommunikation, m_oTimer.ElapsedMilliseconds + ": Answer detected: " + m_bControllerHasResponded + " Response time (ms): " + iCount1);
+            Trace.WriteLineIf(m_bLogKommunikation, m_oTimer.ElapsedMilliseconds + ": Answer detected: " + m_bControllerHasResponded + " Response time (ms): " + iCount);
             return true;
         }
         private bool checkModuleStatus(string sFunctionCall)
@@ -2407,16 +2407,16 @@ namespace LanreTro
         private void neMessage(string sMessage, bool bShowMessage = false, bool bLog = true)
         {
             String sTime = m_oTimer.ElapsedMilliseconds.ToString("0000000000");
-            String s1 = sTime + " : " + cs_HEADLINE + " : " + sMessage;
+            String sLogLine = sTime + " : " + cs_HEADLINE + " : " + sMessage;
 
             if ((m_sLogFilename != "") & (bLog == true) & (m_oLock_Lockfile != null))
             {
                 // Line breaks in the message are replaced so that each entry stays on one line of
                 // the log file.
-                s1 = s1.Replace("\n", "-");
+                sLogLine = sLogLine.Replace("\n", "-");
                 lock (m_oLock_Lockfile)
                 {
-                    File.AppendAllText(m_sLogFilename, s1 + "\n");
+                    File.AppendAllText(m_sLogFilename, sLogLine + "\n");
                 }
             }
             if(bShowMessage)
@@ -2426,7 +2426,7 @@ namespace LanreTro
                 MessageBox.Show(sMessage, cs_HEADLINE, MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
 
             }
-            Trace.WriteLine(s1);
+            Trace.WriteLine(sLogLine);
         }
         #endregion
     }
